@@ -335,7 +335,7 @@ namespace Tunvex.Installer
         {
             // Late binding through dynamic means no interop assembly is needed at build time. Any
             // COM failure throws out of Install and ends in code 3.
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic iLink = shell.CreateShortcut(link);
             iLink.TargetPath = target;
             iLink.WorkingDirectory = folder;
