@@ -104,7 +104,7 @@ namespace Tunvex.Installer.Tests
             Assert.Equal("\"" + uninstall + "\" /uninstall /S", Value("QuietUninstallString"));
             Assert.Equal((int)(written.Sum(f => new FileInfo(f).Length) / 1024), Value("EstimatedSize"));
         }
-    
+
         [Fact]
         public void ReinstallWithoutDirLandsInTheEarlierFolder()
         {
