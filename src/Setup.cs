@@ -334,11 +334,11 @@ namespace Tunvex.Installer
             // Late binding through dynamic means no interop assembly is needed at build time. Any
             // COM failure throws out of Install and ends in code 3.
             dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
-            dynamic iLink = shell.CreateShortcut(link);
-            iLink.TargetPath = target;
-            iLink.WorkingDirectory = folder;
-            iLink.Description = Name;
-            iLink.Save();
+            dynamic shortcut = shell.CreateShortcut(link);
+            shortcut.TargetPath = target;
+            shortcut.WorkingDirectory = folder;
+            shortcut.Description = Name;
+            shortcut.Save();
         }
 
         public static int Install(string folder, bool desktop, bool silent)
@@ -387,15 +387,15 @@ namespace Tunvex.Installer
 
             // The uninstaller is this very program; copying it avoids a second
             // embedded copy of the same bits.
-            var getUninstall = Path.Combine(folder, Uninstaller);
+            var uninstaller = Path.Combine(folder, Uninstaller);
             // When this program already is the installed Uninstall.exe, copying it onto itself
             // would fail, so the copy is skipped. Its size is still counted.
-            if (!string.Equals(Application.ExecutablePath, getUninstall,
+            if (!string.Equals(Application.ExecutablePath, uninstaller,
                 StringComparison.OrdinalIgnoreCase))
             {
-                File.Copy(Application.ExecutablePath, getUninstall, true);
+                File.Copy(Application.ExecutablePath, uninstaller, true);
             }
-            size += new FileInfo(getUninstall).Length;
+            size += new FileInfo(uninstaller).Length;
 
             var appExe = Path.Combine(folder, AppExe);
             MakeLink(StartMenuLink, appExe, folder);
@@ -414,8 +414,8 @@ namespace Tunvex.Installer
                 key.SetValue("InstallLocation", folder);
                 // The path is quoted so that a folder containing spaces still parses as a single
                 // argument.
-                key.SetValue("UninstallString", "\"" + getUninstall + "\" /uninstall");
-                key.SetValue("QuietUninstallString", "\"" + getUninstall + "\" /uninstall /S");
+                key.SetValue("UninstallString", "\"" + uninstaller + "\" /uninstall");
+                key.SetValue("QuietUninstallString", "\"" + uninstaller + "\" /uninstall /S");
                 // size counts bytes and Apps & features reads this value in KB. For example,
                 // 5,242,880 bytes are stored as 5120.
                 key.SetValue("EstimatedSize", (int)(size / 1024), RegistryValueKind.DWord);
